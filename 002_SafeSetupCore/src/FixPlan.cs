@@ -38,7 +38,7 @@ public sealed record PlannedChange(
     public bool IsDeletion => Change == ChangeKind.Delete;
 
     /// <summary>True when this write lands in <c>HKLM</c>, affecting every account.</summary>
-    public bool IsMachineWrite => Target == PolicyTarget.AllUsers && !IsDeletion && NeedsWrite;
+    public bool IsMachineWrite => Target == PolicyTarget.Machine && !IsDeletion && NeedsWrite;
 
     /// <summary>Current value rendered for display.</summary>
     public string CurrentText => Current is null ? "not set" : Reg.Describe(Current);
@@ -47,10 +47,10 @@ public sealed record PlannedChange(
     public string DesiredText => Desired is null ? "removed" : Reg.Describe(Desired);
 
     /// <summary>Where the policy lands, in words.</summary>
-    public string TargetText => Target == PolicyTarget.AllUsers ? "all users" : "child only";
+    public string TargetText => Target == PolicyTarget.Machine ? "all users" : "child only";
 
     /// <summary>The full key path, worded as the setting a parent would recognise.</summary>
-    public string KeyDisplay => Target == PolicyTarget.AllUsers
+    public string KeyDisplay => Target == PolicyTarget.Machine
         ? $@"HKEY_LOCAL_MACHINE\{KeyPath}"
         : $@"the child's own {KeyPath}";
 
@@ -126,7 +126,7 @@ public sealed class FixPlan
     public bool HasWork => Changes.Any(c => c.NeedsWrite);
 
     /// <summary>True when the fix removes at least one machine-wide value.</summary>
-    public bool RemovesMachinePolicies => Changes.Any(c => c is { Target: PolicyTarget.AllUsers, IsDeletion: true });
+    public bool RemovesMachinePolicies => Changes.Any(c => c is { Target: PolicyTarget.Machine, IsDeletion: true });
 
     /// <summary>True when at least one of the writes is destined for <c>HKLM</c>.</summary>
     public bool WritesMachineWide => Changes.Any(c => c.IsMachineWrite);

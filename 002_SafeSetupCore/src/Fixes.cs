@@ -302,7 +302,7 @@ public static class Fixes
         // Uses the same "machine-wide" and "not set" strings as EdgePolicy. When the blocklist is
         // not set, the developer tools policy decides the caption, because it also controls
         // loading an extension from a folder.
-        var scope = SafeSetup.Core.Checks.EdgeExtensionChecks.Blocklist(inv).scope;
+        var scope = SafeSetup.Core.Checks.EdgeExtensionChecks.Blocklist(inv).Scope;
         return scope switch
         {
             "machine-wide" => new SettingScope(Machine, false, "an Edge policy, which needs an administrator"),

@@ -65,7 +65,7 @@ public static class StorePackages
     /// </summary>
     public static UserPackages? ForUser(Account account, bool foldersVisible)
     {
-        if (account.HiveRoot is not null && UserHive.AccessTo(account) == UserHive.Access.Ok)
+        if (account.HiveRoot is not null && UserHive.AccessTo(account) == UserHive.Access.Readable)
         {
             foreach (var key in new[]
             {

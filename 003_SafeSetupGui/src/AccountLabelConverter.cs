@@ -30,7 +30,7 @@ internal sealed class AccountLabelConverter : IValueConverter
         {
             label += $" ({account.MicrosoftAccount})";
         }
-        else if (account.Kind == AccountKind.MsOnlDomainJoined)
+        else if (account.Kind == AccountKind.Entra)
         {
             label += " (work or school account)";
         }

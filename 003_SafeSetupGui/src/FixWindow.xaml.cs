@@ -31,7 +31,7 @@ public partial class FixWindow : Window
         _inventory = inventory;
         // An initial plan with no extra accounts, account scope and no SmartScreen, so _plan is
         // never null before Refresh runs.
-        _plan = Remediation.Plan(inventory, null, PolicyScope.Account, null, false);
+        _plan = Remediation.Plan(inventory, null, PolicyScope.User, null, false);
 
         KeyLine.Text = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Edge";
         TargetLine.Text = inventory.Child is not null
@@ -75,7 +75,7 @@ public partial class FixWindow : Window
     }
 
     private PolicyScope SelectedScope =>
-        ScopeMachine.IsChecked == true ? PolicyScope.Machine : PolicyScope.Account;
+        ScopeMachine.IsChecked == true ? PolicyScope.Machine : PolicyScope.User;
 
     /// <summary>
     /// Rebuilds the plan from the current scope, ticked accounts and SmartScreen choice, then
@@ -112,12 +112,12 @@ public partial class FixWindow : Window
                 : "");
         NotesList.ItemsSource = _plan.Notes;
         NotesPanel.Visibility = _plan.Notes.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-        SigninBlurb.Text = scope == PolicyScope.Account
+        SigninBlurb.Text = scope == PolicyScope.User
             ? "Only the child's own Edge is restricted, so no other account on this PC is affected. The list below controls which accounts the child may sign into Edge with."
             : "These policies apply to every user of this PC. Any account not ticked below will be unable to use Edge here at all.";
         // Other accounts are only offered at machine scope; at account scope they keep Edge
         // anyway, so the list is hidden.
-        OthersPanel.Visibility = (_candidates.Count == 0 || scope == PolicyScope.Account) ? Visibility.Collapsed : Visibility.Visible;
+        OthersPanel.Visibility = (_candidates.Count == 0 || scope == PolicyScope.User) ? Visibility.Collapsed : Visibility.Visible;
         OthersHeading.Text = _plan.LockedOut.Count == 0
             ? "All other accounts on this PC are allowed."
             : _plan.LockedOut.Count + " other account(s) will LOSE access to Edge on this PC. " + "Tick any that should keep it — including your own.";
@@ -147,10 +147,10 @@ public partial class FixWindow : Window
                       "every other account on this PC.";
         // SmartScreen is written machine-wide even when the Edge scope is the child's account, so
         // the prompt warns it reaches every account.
-        if (_plan.Scope == PolicyScope.Account && _plan.WritesMachineWide)
+        if (_plan.Scope == PolicyScope.User && _plan.WritesMachineWide)
             detail += "\n\nWindows SmartScreen will be set to Block for every account on this PC, yours included.";
 
-        var scopeText = _plan.Scope == PolicyScope.Account
+        var scopeText = _plan.Scope == PolicyScope.User
             ? $"{_inventory.Child?.Name}'s own account only"
             : "every account on this PC";
 

@@ -612,7 +612,7 @@ public partial class MainWindow : Window
 
         // Changes fall into three buckets: child-only writes, machine-wide deletions, and
         // machine-wide writes. A change matching none of them is not listed.
-        var child = plan.Changes.Where(c => c is { Target: PolicyTarget.User, NeedsWrite: true }).ToList();
+        var child = plan.Changes.Where(c => c is { Target: PolicyTarget.ChildUser, NeedsWrite: true }).ToList();
         var deletes = plan.Changes.Where(c => c is { Target: PolicyTarget.Machine, IsDeletion: true }).ToList();
         var machine = plan.Changes.Where(c => c.IsMachineWrite).ToList();
 

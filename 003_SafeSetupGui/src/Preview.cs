@@ -68,13 +68,13 @@ public sealed class FindingRow(Finding finding, FixGuide? fix, SettingScope? sco
     /// Only a confirmed open lock is drawn in the warning colour; every other case uses the muted
     /// colour.
     /// </summary>
-    public Brush ChildCanChangeForeground => Palette.Foreground(scope?.ChildCanChange is true ? Status.Warn : Status.NotApplicable);
+    public Brush ChildCanChangeForeground => Palette.Foreground(scope?.ChildCanChange is true ? Status.Warn : Status.Unknown);
 
     public bool HasFix => Fix is not null;
 
     public string FixButtonText => Fix?.Kind switch
     {
-        FixKind.Registry => "Fix…",
+        FixKind.Automatic => "Fix…",
         FixKind.OpenSettings => "Open settings",
         FixKind.Elevate => "Needs administrator",
         FixKind.RemoteAccess => "Set up…",
@@ -92,7 +92,7 @@ public sealed class FindingRow(Finding finding, FixGuide? fix, SettingScope? sco
     public bool HasCommand => !string.IsNullOrWhiteSpace(Fix?.Command);
 
     /// <summary>True for a registry change SafeSetup can do itself.</summary>
-    public bool IsAutomatic => Fix?.Kind == FixKind.Registry;
+    public bool IsAutomatic => Fix?.Kind == FixKind.Automatic;
 
     /// <summary>True for the watchdog step.</summary>
     public bool IsWatchdog => Fix?.Kind == FixKind.Watchdog;
@@ -195,18 +195,18 @@ public sealed class ChangeRow(PlannedChange change)
     /// An unchanged setting shows only its value; any other kind shows current then desired, e.g.
     /// "0  →  1".
     /// </summary>
-    public string Transition => change.Change == ChangeKind.Unchanged ? change.DesiredText : change.CurrentText + "  →  " + change.DesiredText;
+    public string Transition => change.Change == ChangeKind.AlreadyCorrect ? change.DesiredText : change.CurrentText + "  →  " + change.DesiredText;
     public string StateText => change.Change switch
     {
         ChangeKind.Create => "CREATE",
         ChangeKind.Change => "CHANGE",
-        ChangeKind.Remove => "REMOVE",
+        ChangeKind.Delete => "REMOVE",
         _ => "OK",
     };
     /// <summary>
     /// Any target other than CurrentUser is presented as machine-wide.
     /// </summary>
-    public string TargetText => change.Target == PolicyTarget.CurrentUser ? "this child's account only" : "all users on this PC";
+    public string TargetText => change.Target == PolicyTarget.ChildUser ? "this child's account only" : "all users on this PC";
     public Brush StateForeground => Palette.Foreground(Tone);
     public Brush StateBackground => Palette.Background(Tone);
 
@@ -215,8 +215,8 @@ public sealed class ChangeRow(PlannedChange change)
     /// </summary>
     Status Tone => change.Change switch
     {
-        ChangeKind.Remove => Status.Fail,
-        ChangeKind.Unchanged => Status.Pass,
+        ChangeKind.Delete => Status.Fail,
+        ChangeKind.AlreadyCorrect => Status.Pass,
         _ => Status.Warn,
     };
 }

@@ -69,7 +69,7 @@ public static class Report
     {
         // This fixed order decides the order of the summary badges, whatever order the findings
         // arrived in.
-        var order = new[] { Status.Pass, Status.Fail, Status.Warn, Status.NotApplicable, Status.Info };
+        var order = new[] { Status.Pass, Status.Fail, Status.Warn, Status.Unknown, Status.Info };
         // Every Status value gets a key, even with a count of zero, so counts[s] below never
         // throws for a status with no findings.
         var counts = Enum.GetValues<Status>().ToDictionary(s => s, s => findings.Count(f => f.Status == s));
@@ -100,8 +100,8 @@ public static class Report
         else
             Write("  Everything this tool can check matches the guide.", ConsoleColor.Green);
 
-        if (counts[Status.NotApplicable] > 0)
-            Write($"  {counts[Status.NotApplicable]} item(s) could not be checked from here — read those lines.",
+        if (counts[Status.Unknown] > 0)
+            Write($"  {counts[Status.Unknown]} item(s) could not be checked from here — read those lines.",
                   ConsoleColor.DarkGray);
 
         Line();
@@ -115,7 +115,7 @@ public static class Report
     public static void WritePlan(FixPlan plan)
     {
         Console.WriteLine();
-        Write(plan.Scope == PolicyScope.PerUser
+        Write(plan.Scope == PolicyScope.User
             ? "  Scope: PER-USER — only the child's Windows account is affected."
             : "  Scope: MACHINE-WIDE — every account on this PC is affected.", ConsoleColor.White);
         Console.WriteLine();
@@ -124,7 +124,7 @@ public static class Report
         // scope forms two separate blocks.
         foreach (var group in plan.Changes.GroupBy(c => (c.Target, c.KeyPath)))
         {
-            Console.WriteLine(group.Key.Target == PolicyTarget.LocalMachine
+            Console.WriteLine(group.Key.Target == PolicyTarget.Machine
                 ? $"  HKEY_LOCAL_MACHINE\\{group.Key.KeyPath}   [all users]"
                 : $"  The child's own {group.Key.KeyPath} key   [child only]");
 
@@ -133,8 +133,8 @@ public static class Report
                 var (word, color) = change.Change switch
                 {
                     ChangeKind.Create => ("create", ConsoleColor.Yellow),
-                    ChangeKind.Modify => ("change", ConsoleColor.Yellow),
-                    ChangeKind.Remove => ("remove", ConsoleColor.Red),
+                    ChangeKind.Change => ("change", ConsoleColor.Yellow),
+                    ChangeKind.Delete => ("remove", ConsoleColor.Red),
                     _ => ("ok", ConsoleColor.Green),
                 };
                 Console.Write("    [ ");
@@ -142,7 +142,7 @@ public static class Report
                 // change, remove and ok.
                 WriteInline($"{word,-6}", color);
                 // A removal prints only the desired text with no "current -> desired" arrow.
-                Console.WriteLine(change.Change == ChangeKind.Remove
+                Console.WriteLine(change.Change == ChangeKind.Delete
                     ? $" ] {change.Label} = {change.DesiredText}"
                     : $" ] {change.Label}: {change.CurrentText}  ->  {change.DesiredText}");
             }

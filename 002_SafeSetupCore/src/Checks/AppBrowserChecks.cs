@@ -161,7 +161,7 @@ public static class AppBrowserChecks
         UserHive.Access access = child == null ? UserHive.Access.SignedOut : UserHive.AccessTo(child);
         // The per-user value can only be read from a loaded hive. A denied or signed-out hive
         // gives Unknown, not Pass, so an unread setting is never reported as on.
-        if (child == null || access != UserHive.Access.Loaded)
+        if (child == null || access != UserHive.Access.Readable)
             return new Finding("ABC006", Category, "Ensure SmartScreen checks Microsoft Store apps", Status.Unknown,
                 child == null ? "No child account resolved, and this is a per-user setting."
                 : access == UserHive.Access.Denied ? child.Name + " is signed in, but their settings need administrator rights to read."

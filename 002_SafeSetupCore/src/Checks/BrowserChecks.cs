@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SafeSetup.Core.Windows;
 
 namespace SafeSetup.Core.Checks;
 

@@ -335,7 +335,7 @@ public static class DnsFilterChecks
         var via = new List<string>();
         // Missing means no command-line service is registered. Any other state, including stopped,
         // is listed as a way NextDNS is configured.
-        if (local.CliService != ServiceApi.State.Missing)
+        if (local.CliService != ServiceApi.State.NotInstalled)
         {
             var cli = $"the nextdns command-line service ({local.CliService.ToString().ToLowerInvariant()}" +
                       $"{(local.CliProfile is null ? "" : $", profile {local.CliProfile}")})";

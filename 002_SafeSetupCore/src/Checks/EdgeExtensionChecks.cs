@@ -38,7 +38,7 @@ public static partial class EdgeExtensionChecks
         var child = inv.Child;
         // The child's hive is read only when it is reachable, so an unloaded or unreadable hive
         // reports "not set" rather than failing.
-        if (child is not null && UserHive.AccessTo(child) == UserHive.Access.Ok
+        if (child is not null && UserHive.AccessTo(child) == UserHive.Access.Readable
             && BlocksAll(RegistryHive.Users, child.HiveRoot + @"\"))
             return (true, "per-user for " + child.Name);
         return (false, "not set");

@@ -53,11 +53,11 @@ namespace SafeSetup.Core.Checks
                 : "If an app cannot connect, add its domains to the Allowed sites list at family.microsoft.com.";
 
             return new Finding(
-                id: "FAM002",
-                category: Category,
-                title: "Know that the web filter also runs inside Teams, Copilot and other Edge-based apps",
-                status: Status.Info,
-                detail: detail)
+                Id: "FAM002",
+                Category: Category,
+                Title: "Know that the web filter also runs inside Teams, Copilot and other Edge-based apps",
+                Status: Status.Info,
+                Detail: detail)
             {
                 Guide = "#filters"
             };
@@ -70,11 +70,11 @@ namespace SafeSetup.Core.Checks
             // rather than Fail, so a scan without a child never claims the Store is open.
             if (child == null)
                 return new Finding(
-                    id: "FAM001",
-                    category: Category,
-                    title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
-                    status: Status.Unknown,
-                    detail: "No child account resolved.")
+                    Id: "FAM001",
+                    Category: Category,
+                    Title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
+                    Status: Status.Unknown,
+                    Detail: "No child account resolved.")
                 {
                     Guide = "#filters"
                 };
@@ -82,11 +82,11 @@ namespace SafeSetup.Core.Checks
             FamilySafetyPolicy policy = FamilySafetyPolicy.Load();
             if (policy.Error != null)
                 return new Finding(
-                    id: "FAM001",
-                    category: Category,
-                    title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
-                    status: Status.Unknown,
-                    detail: "Family Safety's local policy could not be read: " + policy.Error + ".")
+                    Id: "FAM001",
+                    Category: Category,
+                    Title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
+                    Status: Status.Unknown,
+                    Detail: "Family Safety's local policy could not be read: " + policy.Error + ".")
                 {
                     Remedy = "Family Safety writes its policy to this PC once the child has signed in as a managed " +
                              "member of your family (SYS004). Check that, sign them in, and allow a few minutes for " +
@@ -100,11 +100,11 @@ namespace SafeSetup.Core.Checks
             // different child.
             if (cp == null)
                 return new Finding(
-                    id: "FAM001",
-                    category: Category,
-                    title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
-                    status: Status.Unknown,
-                    detail: $"{child.Name} is not in Family Safety's local policy (SchemaVersion {policy.SchemaVersion}; " +
+                    Id: "FAM001",
+                    Category: Category,
+                    Title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
+                    Status: Status.Unknown,
+                    Detail: $"{child.Name} is not in Family Safety's local policy (SchemaVersion {policy.SchemaVersion}; " +
                             $"{Plural(policy.ChildSids.Count, "managed account")} listed), so their app limits are not known.")
                 {
                     Remedy = "Family Safety writes its policy to this PC once the child has signed in as a managed " +
@@ -121,11 +121,11 @@ namespace SafeSetup.Core.Checks
             bool blocked = cp.BlockedApps.Contains("appx:microsoft.windowsstore_8wekyb3d8bbwe");
             if (blocked)
                 return new Finding(
-                    id: "FAM001",
-                    category: Category,
-                    title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
-                    status: Status.Pass,
-                    detail: $"Family Safety blocks the Microsoft Store for {child.Name}, so installing an app needs your approval " +
+                    Id: "FAM001",
+                    Category: Category,
+                    Title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
+                    Status: Status.Pass,
+                    Detail: $"Family Safety blocks the Microsoft Store for {child.Name}, so installing an app needs your approval " +
                             $"(\"Ask a parent\"). {Plural(cp.BlockedApps.Count, "app")} blocked in all.{cp.SyncNote}{tail}")
                 {
                     Guide = "#filters"
@@ -135,11 +135,11 @@ namespace SafeSetup.Core.Checks
             // failure, and the status stays Fail.
             bool limitedOnly = cp.LimitedApps.Contains("appx:microsoft.windowsstore_8wekyb3d8bbwe");
             return new Finding(
-                id: "FAM001",
-                category: Category,
-                title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
-                status: Status.Fail,
-                detail: "Family Safety does not block the Microsoft Store for " + child.Name +
+                Id: "FAM001",
+                Category: Category,
+                Title: "Ensure the Microsoft Store is blocked for the child in Family Safety",
+                Status: Status.Fail,
+                Detail: "Family Safety does not block the Microsoft Store for " + child.Name +
                         (limitedOnly ? " — it only has a time limit" : "") +
                         ". Any Store app installs into their account with no administrator password and no SmartScreen " +
                         "prompt, and a VPN or a browser from the Store carries their traffic past the web filter. " +

@@ -114,7 +114,7 @@ internal static partial class NextDns
         var service = ServiceApi.Query(AppService);
         // Any one trace is enough to call the app installed: an uninstall entry, a folder on disk,
         // or a registered service.
-        var installed = uninstalled || installLocation is not null || service != ServiceApi.State.Absent;
+        var installed = uninstalled || installLocation is not null || service != ServiceApi.State.NotInstalled;
 
         var trayKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         var tray32Key = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
@@ -568,7 +568,7 @@ internal static partial class NextDns
         bool? childHasCa = null;
         // The child's store is checked only when its hive can be read. Otherwise it stays null,
         // meaning "unknown" rather than "absent".
-        if (inv.Child is { } account && UserHive.AccessTo(account) == HiveAccess.Read)
+        if (inv.Child is { } account && UserHive.AccessTo(account) == UserHive.Access.Readable)
         {
             // Certificates in a user's registry root store are keyed by thumbprint, so a subkey
             // name can be compared directly.
@@ -723,7 +723,7 @@ internal static partial class NextDns
         /// <summary>
         /// True when any single trace exists, whether or not a profile could be named.
         /// </summary>
-        public bool AnythingLocal => App.Installed || CliService != ServiceApi.State.Absent || WindowsDoh.Count > 0 || AdapterDns.Count > 0;
+        public bool AnythingLocal => App.Installed || CliService != ServiceApi.State.NotInstalled || WindowsDoh.Count > 0 || AdapterDns.Count > 0;
 
         public IReadOnlyList<string> LocalProfiles
         {

@@ -1,8 +1,13 @@
 using System.Security.Principal;
 
-using SafeSetup.Core.Trust;
-
 namespace SafeSetup.Core.Remote;
+
+/// <summary>What the SSH options ask for.</summary>
+public enum SshAction
+{
+    Enable,
+    Disable,
+}
 
 public sealed record SshStep(string Id, string Title, string Detail, bool Needed);
 
