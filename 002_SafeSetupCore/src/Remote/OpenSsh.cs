@@ -42,7 +42,7 @@ public sealed record SshOutcome(
     string Message,
     string? UndoPath,
     IReadOnlyList<string> Log,
-    bool RestartNeeded)
+    bool RestartNeeded = false)
 {
     /// <summary>
     /// Defaults to empty rather than null, so callers can enumerate hints without checking.

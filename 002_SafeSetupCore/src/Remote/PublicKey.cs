@@ -138,6 +138,33 @@ public sealed record PublicKey(string Type, string Base64, string? Comment)
     }
 
     /// <summary>
+    /// The key from what a person gives: the key line itself, the path of a .pub file, or an
+    /// address that serves it (https://github.com/&lt;username&gt;.keys). The first key found is taken.
+    /// </summary>
+    public static bool TryLoad(string? text, out PublicKey? key, out string? error)
+    {
+        var given = text?.Trim() ?? "";
+        if (Uri.TryCreate(given, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
+            return TryFetch(uri, out key, out error);
+        if (given.Length > 0 && File.Exists(given))
+        {
+            key = null;
+            try
+            {
+                var keys = ParseFile(File.ReadAllLines(given));
+                key = keys.FirstOrDefault();
+                error = key is null ? $"{given} holds no public key. Give the .pub file, not the private key." : null;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                error = $"Could not read {given}: {e.Message}";
+            }
+            return key is not null;
+        }
+        return TryParse(given, out key, out error);
+    }
+
+    /// <summary>
     /// A small HTTP fetch of a public key listing, such as a GitHub .keys address; the first
     /// key found is returned.
     /// </summary>
