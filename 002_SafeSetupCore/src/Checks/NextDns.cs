@@ -139,6 +139,44 @@ internal static partial class NextDns
             UserConfigProfiles: UserConfigProfiles());
     }
 
+    /// <summary>Where the command-line client keeps its settings on Windows.</summary>
+    private static readonly string CliConfigPath = Environment.ExpandEnvironmentVariables(@"%ProgramFiles%\nextdns\nextdns.conf");
+
+    /// <summary>The profile the command-line client is set to, from its nextdns.conf; null when none is set.</summary>
+    private static string? CliConfigProfile()
+    {
+        try
+        {
+            return File.Exists(CliConfigPath) ? ParseCliConfig(File.ReadLines(CliConfigPath)) : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// nextdns.conf holds one "name value" pair a line, with # comments. The profile is under
+    /// "profile", or "config" in older versions, and may be repeated with a condition
+    /// ("10.0.0.0/24=abcdef"); the one without a condition is the default and wins.
+    /// </summary>
+    internal static string? ParseCliConfig(IEnumerable<string> lines)
+    {
+        var values = new List<(string Name, string Value)>();
+        foreach (var raw in lines)
+        {
+            var line = raw.Trim();
+            var space = line.IndexOfAny([' ', '\t']);
+            if (line.StartsWith('#') || space <= 0) continue;
+            values.Add((line[..space], line[(space + 1)..].Trim()));
+        }
+        var candidates = values.Where(v => v.Name == "profile").Concat(values.Where(v => v.Name == "config"))
+            .Select(v => v.Value).ToList();
+        var profile = candidates.FirstOrDefault(v => !v.Contains('='))
+            ?? candidates.Select(v => v[(v.LastIndexOf('=') + 1)..]).FirstOrDefault();
+        return profile is not null && ProfileId.IsMatch(profile) ? profile : null;
+    }
+
     /// <summary>
     /// The profile the Windows app is set to, from its settings key in the machine hive. Both
     /// 64- and 32-bit views are read; a value that is not shaped like a profile reads as

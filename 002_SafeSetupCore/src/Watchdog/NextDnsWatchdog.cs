@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Microsoft.CSharp.RuntimeBinder;
 using SafeSetup.Core.Checks;
+using PlanStep = SafeSetup.Core.Remote.SshStep;
 
 namespace SafeSetup.Core.Watchdog;
 
