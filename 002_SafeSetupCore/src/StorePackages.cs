@@ -27,6 +27,9 @@ public sealed record StorePackage(string Name, string FamilyName, string? FullNa
     /// </summary>
     public IEnumerable<string> Words => Text.Split(['.', ' ', '-', '_'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
+    /// <summary>Whether the browser checks know the package as a browser, or it names itself like one.</summary>
+    public bool IsBrowser => Checks.BrowserChecks.MatchStoreBrowser(this) is not null;
+
     public override string ToString() => DisplayName is null ? Name : $"{DisplayName} ({Name})";
 }
 

@@ -16,6 +16,7 @@ using Microsoft.Win32;
 using SafeSetup.Core;
 using SafeSetup.Core.Remote;
 using SafeSetup.Core.Watchdog;
+using PlanStep = SafeSetup.Core.Remote.SshStep;
 
 namespace SafeSetup.Gui;
 

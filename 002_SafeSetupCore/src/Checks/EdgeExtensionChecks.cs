@@ -76,6 +76,52 @@ public static partial class EdgeExtensionChecks
         return false;
     }
 
+    /// <summary>
+    /// The extensions in the child's Edge profiles, as Chromium records them in each profile's
+    /// Preferences and Secure Preferences under extensions.settings; location 4 is an extension
+    /// loaded from a folder. Edge's own built-in extensions (locations 5 and 10) are left out. The
+    /// note, empty or starting with a space, says when nothing could be listed.
+    /// </summary>
+    private static (List<Extension> Found, string Note) InstalledExtensions(Inventory inv)
+    {
+        var child = inv.Child;
+        if (child?.ProfilePath is null)
+            return ([], child is null ? "" : $" {child.Name} has no profile folder yet, so no installed extensions were listed.");
+        var userData = Path.Combine(child.ProfilePath, EdgeUserData);
+        var found = new Dictionary<string, Extension>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            if (!Directory.Exists(userData)) return ([], "");
+            foreach (var profile in Directory.EnumerateDirectories(userData))
+            {
+                foreach (var file in new[] { "Preferences", "Secure Preferences" })
+                {
+                    var path = Path.Combine(profile, file);
+                    if (!File.Exists(path)) continue;
+                    using var document = JsonDocument.Parse(File.ReadAllText(path));
+                    if (!document.RootElement.TryGetProperty("extensions", out var extensions)
+                        || !extensions.TryGetProperty("settings", out var settings)
+                        || settings.ValueKind != JsonValueKind.Object) continue;
+                    foreach (var entry in settings.EnumerateObject())
+                    {
+                        var location = entry.Value.TryGetProperty("location", out var l) && l.TryGetInt32(out var n) ? n : 0;
+                        if (location is 5 or 10) continue;
+                        var name = entry.Value.TryGetProperty("manifest", out var manifest)
+                                   && manifest.TryGetProperty("name", out var named) ? named.GetString() : null;
+                        found.TryGetValue(entry.Name, out var known);
+                        found[entry.Name] = new Extension(entry.Name, name ?? known?.Name ?? entry.Name,
+                            location == 4 || known?.Unpacked == true);
+                    }
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
+        {
+            return ([], $" {child.Name}'s Edge profiles could not be read from here, so installed extensions were not listed.");
+        }
+        return (found.Values.ToList(), "");
+    }
+
     public static IEnumerable<Finding> Run(Inventory inv)
     {
         var (blocks, blockWhere) = Blocklist(inv);

@@ -147,9 +147,9 @@ internal static partial class NetworkList
             Marshal.ReleaseComObject(enumerator);
             Marshal.ReleaseComObject(manager);
         }
-        catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException)
+        catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException or NotImplementedException)
         {
-            /* The service is stopped or the manager is unavailable; the empty list is this path's answer. */
+            /* The service is stopped, or the manager is unavailable or answers a call with E_NOTIMPL; the empty list is this path's answer. */
         }
 
         return networks;
