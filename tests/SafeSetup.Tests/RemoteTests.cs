@@ -74,3 +74,45 @@ public class RemoteTests
         Assert.Contains("its data is ssh-ed25519", mismatch);
     }
 }
+
+/// <summary>--enable-ssh and --disable-ssh, run through the published console program under Wine.</summary>
+[Collection("Wine")]
+public class RemoteOptionsTests
+{
+    [Fact]
+    public void EnableNeedsAnAdministratorAndKeyNeedsEnable()
+    {
+        using var wine = new Wine();
+        File.WriteAllText(Path.Combine(wine.Prefix, "drive_c", "parent.pub"),
+            "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIAABAgMEBQYHCAkKCwwNDg8QERITFBUWFxgZGhscHR4f parent@laptop\n");
+
+        // Wine lists nobody in Administrators, so there is nobody SSH could admit.
+        var (code, output, error) = wine.Check("--enable-ssh", "--key", @"C:\parent.pub");
+        Assert.Equal(1, code);
+        Assert.Contains("ENABLE SSH", output);
+        Assert.Contains("No enabled administrator account exists on this PC", error);
+        Assert.Equal(2, wine.Check("--key", @"C:\parent.pub").Code);
+    }
+
+    [Fact]
+    public void DisableAsksFirstThenStopsWherePowerShellIsMissing()
+    {
+        using var wine = new Wine();
+        Assert.Equal(0, wine.Command("sc", "create", "sshd", "binPath=", @"C:\windows\system32\OpenSSH\sshd.exe", "start=", "auto").Code);
+        wine.Seed(@"[HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules]",
+            @"""SafeSetup-SSH-LocalSubnet""=""v2.30|Action=Allow|Active=TRUE|Dir=In|Protocol=6|LPort=22|RA4=LocalSubnet|Profile=Private|Profile=Domain|""");
+
+        var (declined, plan, _) = wine.Check("--disable-ssh");
+        Assert.Equal(5, declined);
+        Assert.Contains("[ do   ] Stop the SSH server", plan);
+        Assert.Contains("[ do   ] Close the firewall to SSH", plan);
+        Assert.False(Directory.Exists(wine.Backups));
+
+        var (code, output, _) = wine.Check("--disable-ssh", "--yes");
+        Assert.Equal(1, code);
+        Assert.Contains("Stopped at \"Stop the SSH server and stop it starting with Windows\"", output);
+        var undo = Assert.Single(Directory.GetFiles(wine.Backups, "remote-access-undo-*.ps1"));
+        Assert.Contains("Set-Service -Name sshd -StartupType Automatic", File.ReadAllText(undo));
+        Assert.Contains("Enable-NetFirewallRule -Name 'SafeSetup-SSH-LocalSubnet'", File.ReadAllText(undo));
+    }
+}

@@ -59,3 +59,28 @@ public class WatchdogTests
         Assert.Null(NextDns.ParseCliConfig(["# profile abc123", "profile not-a-profile!"]));
     }
 }
+
+/// <summary>The watchdog options and DNS006, run through the published console program under Wine.</summary>
+[Collection("Wine")]
+public class WatchdogOptionsTests
+{
+    [Fact]
+    public void UnreadableTaskSchedulerStopsBothOptionsBeforeAnyChange()
+    {
+        using var wine = new Wine();
+        wine.Seed(@"[HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\NextDNS]", @"""DisplayName""=""NextDNS""");
+
+        // Wine's Task Scheduler answers no late-bound calls, so the task reads as unreadable.
+        foreach (var option in new[] { "--watchdog", "--remove-watchdog" })
+        {
+            var (code, _, error) = wine.Check(option, "--yes");
+            Assert.Equal(1, code);
+            Assert.Contains("The watchdog task could not be read", error);
+        }
+        Assert.False(Directory.Exists(wine.Backups));
+
+        var (_, json, _) = wine.Check("--json");
+        Assert.Contains("\"id\": \"DNS006\"", json);
+        Assert.Matches("\"id\": \"DNS006\",[^}]*\"status\": \"unknown\"", json);
+    }
+}

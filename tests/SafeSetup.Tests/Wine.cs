@@ -10,6 +10,8 @@ public sealed class WineCollection;
 /// <summary>
 /// Runs the published safesetup-check.exe under Wine, the way a user runs it on Windows, in a
 /// Wine prefix of its own that is thrown away afterwards. Registry data is seeded with reg import.
+/// Wine's powershell.exe is a stub that does nothing and reports success, so the prefix has none:
+/// Windows PowerShell is one of the parts of Windows that Wine does not have.
 /// </summary>
 public sealed class Wine : IDisposable
 {
@@ -26,12 +28,18 @@ public sealed class Wine : IDisposable
         Run("cp", "-a", Template.Value, Prefix);
     }
 
+    /// <summary>Where the program writes its undo files for this prefix's user.</summary>
+    public string Backups => Path.Combine(Prefix, "drive_c", "users", Environment.UserName, "AppData", "Local", "SafeSetup", "backups");
+
+    /// <summary>Runs one of Wine's own Windows commands (reg, sc) in this prefix.</summary>
+    public (int Code, string Out, string Err) Command(params string[] args) => Run("wine", args);
+
     /// <summary>Imports .reg lines (without the header) into this prefix's registry.</summary>
     public void Seed(params string[] lines)
     {
         var file = Path.Combine(Prefix, "drive_c", "seed.reg");
         File.WriteAllText(file, "Windows Registry Editor Version 5.00\r\n\r\n" + string.Join("\r\n", lines) + "\r\n");
-        Assert.Equal(0, Run("wine", "reg", "import", @"C:\seed.reg").Code);
+        Assert.Equal(0, Command("reg", "import", @"C:\seed.reg").Code);
     }
 
     /// <summary>Runs the console program with input redirected, as a script would.</summary>
@@ -39,13 +47,6 @@ public sealed class Wine : IDisposable
 
     public (int Code, string Out, string Err) Check(IDictionary<string, string>? environment, params string[] args) =>
         Run("wine", [Exe, .. args], environment);
-
-    /// <summary>A value as `wine reg query` prints it, or null.</summary>
-    public string? Query(string key, string name)
-    {
-        var (code, output, _) = Run("wine", "reg", "query", key, "/v", name);
-        return code == 0 ? output : null;
-    }
 
     private (int Code, string Out, string Err) Run(string file, params string[] args) => Run(file, args, null);
 
@@ -77,6 +78,7 @@ public sealed class Wine : IDisposable
         var template = Path.Combine(Path.GetTempPath(), "safesetup-wine-template-" + Environment.ProcessId);
         Assert.Equal(0, Start("wineboot", ["-i"], template, "mscoree,mshtml=").Code);
         Start("wineserver", ["-w"], template, "");
+        File.Delete(Path.Combine(template, "drive_c", "windows", "system32", "WindowsPowerShell", "v1.0", "powershell.exe"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(template, recursive: true);
         return template;
     }

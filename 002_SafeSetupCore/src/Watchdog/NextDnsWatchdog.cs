@@ -196,7 +196,7 @@ public static class NextDnsWatchdog
         }
         catch (Exception e) when (e is COMException or IOException or UnauthorizedAccessException
                                       or InvalidOperationException or XmlException
-                                      or RuntimeBinderException)
+                                      or RuntimeBinderException or NotImplementedException)
         {
             return missing with { Readable = false, ReadError = e.Message };
         }
