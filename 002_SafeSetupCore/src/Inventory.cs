@@ -235,7 +235,7 @@ public sealed class Inventory
         catch (Exception e) when (e is IdentityNotMappedException or SystemException) { return null; }
     }
 
-    private static string? ResolveName(string sid)
+    internal static string? ResolveName(string sid)
     {
         try { return new SecurityIdentifier(sid).Translate(typeof(NTAccount)).Value; }
         catch (Exception e) when (e is IdentityNotMappedException or SystemException) { return null; }

@@ -44,6 +44,9 @@ public sealed class AdministratorKeys
         }
     }
 
+    /// <summary>The account's name where Windows can say it, else its SID.</summary>
+    private static string Name(string? sid) => sid is null ? "nobody" : Inventory.ResolveName(sid) ?? sid;
+
     /// <summary>Whether only Administrators and SYSTEM own and can write the file, as sshd requires.</summary>
     public static (bool? Secure, string Detail) InspectAcl(string path)
     {
@@ -69,13 +72,5 @@ public sealed class AdministratorKeys
         {
             return (null, "its permissions could not be read: " + e.Message);
         }
-    }
-
-    /// <summary>The account's name where Windows can say it, else its SID.</summary>
-    private static string Name(string? sid)
-    {
-        if (sid is null) return "nobody";
-        try { return new SecurityIdentifier(sid).Translate(typeof(NTAccount)).Value; }
-        catch (Exception e) when (e is IdentityNotMappedException or SystemException) { return sid; }
     }
 }
