@@ -94,7 +94,8 @@ public sealed class UserHive : IDisposable
     private const uint TokenQuery = 0x0008;
     private const uint SePrivilegeEnabled = 0x00000002;
 
-    [StructLayout(LayoutKind.Sequential)]
+    /// <summary>TOKEN_PRIVILEGES with one entry; a LUID is two DWORDs, so it sits at offset 4, not 8.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TokenPrivilege
     {
         public uint Count;

@@ -73,6 +73,27 @@ public class AuditTests
     }
 
     [Fact]
+    public void ElevatedScanReadsASignedOutChildsOwnPolicy()
+    {
+        using var wine = new Wine();
+        wine.Seed(SecondAccount);
+        var profile = Directory.CreateDirectory(Path.Combine(wine.Prefix, "drive_c", "users", "kid")).FullName;
+        // Wine's RegLoadKey reads a hive in Wine's own registry text format.
+        File.WriteAllText(Path.Combine(profile, "NTUSER.DAT"), $"""
+            WINE REGISTRY Version 2
+            ;; All keys relative to \\User\\{Kid}
+
+            #arch=win64
+
+            [Software\\Policies\\Microsoft\\Edge] 1765670000
+            "InPrivateModeAvailability"=dword:00000001
+            """);
+
+        var (_, output, _) = wine.Check("--child", "kid", "--no-color");
+        Assert.Contains("InPrivateModeAvailability = 1 (per-user for kid)", output);
+    }
+
+    [Fact]
     public void UsageErrorsExitTwo()
     {
         using var wine = new Wine();

@@ -51,7 +51,7 @@ public sealed class Wine : IDisposable
     private (int Code, string Out, string Err) Run(string file, params string[] args) => Run(file, args, null);
 
     private (int Code, string Out, string Err) Run(string file, string[] args, IDictionary<string, string>? environment) =>
-        Start(file, args, Prefix, "mshtml=", environment);
+        Start(file, args, Prefix, "mshtml,netprofm=", environment);
 
     private static (int Code, string Out, string Err) Start(string file, string[] args, string prefix, string overrides,
         IDictionary<string, string>? environment = null)
@@ -61,7 +61,8 @@ public sealed class Wine : IDisposable
         info.Environment["WINEPREFIX"] = prefix;
         info.Environment["WINEDEBUG"] = "-all";
         // Wine's own .NET loader (mscoree) stays: it is what lets Windows load the program's IL-only
-        // assemblies. Its browser is never looked for.
+        // assemblies. Its browser is never looked for, and its Network List Manager, which crashes when
+        // its objects are released, is off.
         info.Environment["WINEDLLOVERRIDES"] = overrides;
         foreach (var (name, value) in environment ?? new Dictionary<string, string>()) info.Environment[name] = value;
         using var process = Process.Start(info)!;
