@@ -108,6 +108,12 @@ internal static partial class NetworkList
         void SetCategory(int category);
     }
 
+    /// <summary>The Network List Manager's COM class.</summary>
+    [ComImport, Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
+    private class NetworkListManagerClass
+    {
+    }
+
     /// <summary>
     /// The connected networks and their categories, with <see cref="Category.Public"/> for an unrecognised one.
     /// </summary>
@@ -115,12 +121,6 @@ internal static partial class NetworkList
     /// An empty list is the answer on a machine not connected to any network, and also what an unavailable COM
     /// activation yields.
     /// </remarks>
-    /// <summary>The Network List Manager's COM class.</summary>
-    [ComImport, Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
-    private class NetworkListManagerClass
-    {
-    }
-
     public static List<ConnectedNetwork> Connected()
     {
         List<ConnectedNetwork> networks = new List<ConnectedNetwork>();

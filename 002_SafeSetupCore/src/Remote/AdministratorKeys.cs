@@ -5,7 +5,7 @@ namespace SafeSetup.Core.Remote;
 
 /// <summary>
 /// The administrators' key file, administrators_authorized_keys. sshd ignores it unless only
-/// Administrators and SYSTEM can write it, and it is readable by them alone.
+/// Administrators and SYSTEM can write it.
 /// </summary>
 public sealed class AdministratorKeys
 {
