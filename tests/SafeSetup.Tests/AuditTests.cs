@@ -54,7 +54,9 @@ public class AuditTests
     public void JsonPicksTheFamilyManagedChildAndReadsSeededPolicy()
     {
         using var wine = new Wine();
-        wine.Seed([.. SecondAccount, @"[HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge]", @"""BrowserGuestModeEnabled""=dword:00000000"]);
+        // A * entry that is not an object is a value Edge ignores, not a reason to stop the audit.
+        wine.Seed([.. SecondAccount, @"[HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\Edge]", @"""BrowserGuestModeEnabled""=dword:00000000",
+            @"""ExtensionSettings""=""{\""*\"": \""blocked\""}"""]);
 
         var (code, output, _) = wine.Check("--json");
         using var report = JsonDocument.Parse(output);
@@ -65,6 +67,7 @@ public class AuditTests
         foreach (var status in root.GetProperty("summary").EnumerateObject())
             Assert.Equal(status.Value.GetInt32(), checks.Count(c => c.GetProperty("status").GetString() == status.Name));
         Assert.Equal("pass", checks.Single(c => c.GetProperty("id").GetString() == "EDG002").GetProperty("status").GetString());
+        Assert.Contains("has no \"*\" entry", checks.Single(c => c.GetProperty("id").GetString() == "EDG012").GetProperty("detail").GetString());
         Assert.Equal(checks.Any(c => c.GetProperty("status").GetString() == "fail") ? 1 : 0, code);
 
         var (byAddress, text, _) = wine.Check("--child", "KID@outlook.com", "--no-color");
@@ -72,10 +75,9 @@ public class AuditTests
         Assert.Equal(1, byAddress);
     }
 
-    [Fact]
-    public void ElevatedScanReadsASignedOutChildsOwnPolicy()
+    /// <summary>The second account, signed out, with one Edge policy value in its own NTUSER.DAT.</summary>
+    public static void SignedOutChild(Wine wine, string edgeValue)
     {
-        using var wine = new Wine();
         wine.Seed(SecondAccount);
         var profile = Directory.CreateDirectory(Path.Combine(wine.Prefix, "drive_c", "users", "kid")).FullName;
         // Wine's RegLoadKey reads a hive in Wine's own registry text format.
@@ -86,11 +88,32 @@ public class AuditTests
             #arch=win64
 
             [Software\\Policies\\Microsoft\\Edge] 1765670000
-            "InPrivateModeAvailability"=dword:00000001
+            {edgeValue}
             """);
+    }
+
+    [Fact]
+    public void ElevatedScanReadsASignedOutChildsOwnPolicy()
+    {
+        using var wine = new Wine();
+        SignedOutChild(wine, @"""InPrivateModeAvailability""=dword:00000001");
 
         var (_, output, _) = wine.Check("--child", "kid", "--no-color");
         Assert.Contains("InPrivateModeAvailability = 1 (per-user for kid)", output);
+    }
+
+    [Fact]
+    public void GroupPolicyDecidesWhetherThePrivateFirewallIsOn()
+    {
+        using var wine = new Wine();
+        Assert.Equal(0, wine.Command("sc", "create", "sshd", "binPath=", @"C:\windows\system32\OpenSSH\sshd.exe").Code);
+        wine.Seed(@"[HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile]",
+            @"""EnableFirewall""=dword:00000001",
+            @"[HKEY_LOCAL_MACHINE\SOFTWARE\Policies\Microsoft\WindowsFirewall\PrivateProfile]",
+            @"""EnableFirewall""=dword:00000000");
+
+        var (_, output, _) = wine.Check("--no-color");
+        Assert.Contains("Windows Firewall is off for private networks", output);
     }
 
     [Fact]

@@ -68,9 +68,10 @@ public static partial class EdgeExtensionChecks
                     && mode.GetString() is "blocked" or "removed")
                     return true;
             }
-            catch (JsonException)
+            catch (Exception e) when (e is JsonException or InvalidOperationException)
             {
-                // Edge ignores a malformed value, which is the same as not being set.
+                // Edge ignores a malformed value, or a * entry or mode of the wrong JSON type, which
+                // is the same as not being set.
             }
         }
         return false;
