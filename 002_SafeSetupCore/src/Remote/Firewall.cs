@@ -36,8 +36,9 @@ public static class Firewall
     /// <summary>Whether the firewall is enabled for a profile, or null when the state cannot be read here.</summary>
     public static bool? IsEnabled(Profile profile)
     {
-        // The Private profile is stored under the key named StandardProfile; any value other than
-        // Domain or Private falls through to PublicProfile.
+        // The local store keeps the Private profile under the key named StandardProfile, and Group
+        // Policy under PrivateProfile; any value other than Domain or Private falls through to
+        // PublicProfile.
         var key = profile switch
         {
             Profile.Domain => "DomainProfile",
@@ -46,7 +47,7 @@ public static class Firewall
         };
         // A missing value is null, so policyOn ?? localOn falls back to the local setting only
         // when policy sets nothing.
-        var policyOn = Reg.Dword(RegistryHive.LocalMachine, $@"SOFTWARE\Policies\Microsoft\WindowsFirewall\{key}", "EnableFirewall");
+        var policyOn = Reg.Dword(RegistryHive.LocalMachine, $@"SOFTWARE\Policies\Microsoft\WindowsFirewall\{(profile == Profile.Private ? "PrivateProfile" : key)}", "EnableFirewall");
         var localOn = Reg.Dword(RegistryHive.LocalMachine, $@"{PolicyRoot}\{key}", "EnableFirewall");
 
         // Policy wins where both exist; otherwise the local configuration decides.
