@@ -341,9 +341,9 @@ public static class Remediation
         if (machineCount > 0) parts.Add($"applied {machineCount} polic{(machineCount == 1 ? "y" : "ies")} to every account on this PC");
         if (removedMachine > 0) parts.Add($"removed {removedMachine} machine-wide value{(removedMachine == 1 ? "" : "s")}");
 
-        // The restart hint applies only when an Edge value changes. SmartScreen-only runs get the
-        // Windows wording instead.
-        var tail = plan.Changes.Any(c => c is { NeedsWrite: true, KeyPath: PolicyPath })
+        // The restart hint applies only when an Edge value changes, the extension blocklist's
+        // included. SmartScreen-only runs get the Windows wording instead.
+        var tail = plan.Changes.Any(c => c is { NeedsWrite: true, KeyPath: PolicyPath or ExtensionBlocklistPath })
             ? " Restart Edge, then confirm at edge://policy — the Applies to column shows whether each policy is machine or user scoped."
             : " Windows applies it to the next program the child opens.";
 
@@ -504,9 +504,9 @@ public static class Remediation
     }
 
     /// <summary>
-    /// Appends one key's section to the undo file. <paramref name="changes"/> supplies names whose
-    /// <see cref="PlannedChange.Current"/> is null — i.e. the value did not exist before — so the
-    /// import deletes them rather than writing back something that was never there.
+    /// Appends one key's section to the undo file. <paramref name="changes"/> supplies names that
+    /// the key does not hold now — i.e. the value did not exist before — so the import deletes
+    /// them rather than writing back something that was never there.
     /// </summary>
     private static bool AppendKeySection(
         StringBuilder builder, RegistryHive hive, string path, string displayPath,
@@ -542,10 +542,13 @@ public static class Remediation
         foreach (var value in existing)
             builder.AppendLine(Serialise(value)!);
 
-        // Names the plan adds that did not exist before get a "name"=- line, so importing the file
-        // removes them again. A value that existed is already restored by the loop above it. A
-        // planned deletion also needs no line: its value was captured in that loop.
-        foreach (var added in changes.Where(c => c.Current is null && !c.IsDeletion))
+        // Names the plan adds that the key does not hold get a "name"=- line, so importing the file
+        // removes them again. The key is read here, not the plan's Current, which is null for every
+        // value of a hive that was not loaded when the plan was made. A value that existed is
+        // already restored by the loop above it. A planned deletion also needs no line: its value
+        // was captured in that loop.
+        foreach (var added in changes.Where(c => !c.IsDeletion
+                     && !existing.Any(v => v.Name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))))
             builder.AppendLine($"\"{EscapeString(added.Name)}\"=-");
 
         builder.AppendLine();

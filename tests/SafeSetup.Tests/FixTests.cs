@@ -63,4 +63,18 @@ public class FixTests
         Assert.DoesNotContain("BrowserSignin", Values(wine, MachineEdge));
         Assert.Contains("BrowserSignin = 2 (per-user for", output);
     }
+
+    [Fact]
+    public void UndoKeepsWhatASignedOutChildsHiveAlreadyHeld()
+    {
+        using var wine = new Wine();
+        AuditTests.SignedOutChild(wine, @"""BrowserSignin""=dword:00000001");
+
+        var (_, output, _) = wine.Check("--fix", "--child", "kid", "--yes");
+        Assert.Contains("applied 13 policies to kid only", output);
+        var undo = File.ReadAllText(Assert.Single(Directory.GetFiles(wine.Backups, "edge-policy-undo-*.reg")));
+        Assert.Contains("\"BrowserSignin\"=dword:00000001", undo);
+        Assert.DoesNotContain("\"BrowserSignin\"=-", undo);
+        Assert.Contains("\"BrowserGuestModeEnabled\"=-", undo);
+    }
 }
