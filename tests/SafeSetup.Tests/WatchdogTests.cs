@@ -1,3 +1,4 @@
+using System.Globalization;
 using SafeSetup.Core.Checks;
 using SafeSetup.Core.Watchdog;
 
@@ -46,6 +47,22 @@ public class WatchdogTests
             "2026/03/01 07:05:00 DNS engine started",
         ]).StoppedItself);
         Assert.False(NextDns.ParseServiceLog(["2026/03/01 07:04:00 DNS engine stopped by user"]).StoppedItself);
+    }
+
+    [Fact]
+    public void LogStampsParseWhateverThePcsCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            // Thai dates count years in the Buddhist era: read that way, 2026 is the year 1483.
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            Assert.Equal(new DateTime(2026, 3, 1, 7, 4, 0), NextDns.ParseServiceLog(["2026/03/01 07:04:00 DNS engine started"]).LastEvent);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -272,7 +272,7 @@ internal static partial class NextDns
             // without a stamp leaves the last one in place.
             if (stamp.Success
                 && DateTime.TryParseExact(stamp.Groups[1].Value, "yyyy/MM/dd HH:mm:ss",
-                    null, DateTimeStyles.AssumeLocal, out var at))
+                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var at))
             {
                 lastEvent = at;
             }
@@ -420,7 +420,8 @@ internal static partial class NextDns
             {
                 // AllDirectories is used because user.config sits in version- and hash-named
                 // subfolders beneath the NextDNS folder.
-                paths = Directory.EnumerateFiles(root, "user.config", SearchOption.AllDirectories);
+                // Listed here, so a subfolder that cannot be read skips this account inside the catch.
+                paths = Directory.EnumerateFiles(root, "user.config", SearchOption.AllDirectories).ToList();
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
