@@ -115,7 +115,7 @@ public static class AccountChecks
                 : new("ACC005", "Account", "Ensure the built-in Administrator account is disabled", Status.Warn,
                       $"The built-in \"{builtIn.Name}\" account is enabled.")
                   {
-                      Remedy = "Disable it (it is off by default on Windows 11) or ensure it has a strong password: net user Administrator /active:no",
+                      Remedy = $"Disable it (it is off by default on Windows 11) or ensure it has a strong password: net user \"{builtIn.Name}\" /active:no",
                   };
         }
 

@@ -147,6 +147,11 @@ public static class AntivirusChecks
                 };
         }
 
+        // Defender's own update date says nothing of another scanner that is the active one.
+        if (products.FirstOrDefault(p => p.Enabled && !p.IsDefender) is { } active)
+            return new Finding("AVP002", Category, "Ensure virus definitions are up to date", Status.Pass,
+                $"Windows Security does not flag {active.Name}'s definitions as out of date.") { Guide = "#security" };
+
         var updated = Defender.Timestamp(@"Signature Updates", "AVSignatureApplied");
         var version = Reg.Str(Microsoft.Win32.RegistryHive.LocalMachine,
             @"SOFTWARE\Microsoft\Windows Defender\Signature Updates", "AVSignatureVersion");

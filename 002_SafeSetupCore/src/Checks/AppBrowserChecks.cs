@@ -19,11 +19,11 @@ public static class AppBrowserChecks
         string level = Reg.Str(RegistryHive.LocalMachine, SystemPolicy, "ShellSmartScreenLevel");
         string toggle = Reg.Str(RegistryHive.LocalMachine, Explorer, "SmartScreenEnabled");
 
-        // Policy value 0 wins over everything; otherwise only the Explorer toggle "Off" disables
-        // SmartScreen. Any other toggle text, or no values at all, counts as on, since Windows
-        // defaults to checking.
+        // The policy wins over everything where it is set (0 off, 1 on); otherwise only the Explorer
+        // toggle "Off" disables SmartScreen. Any other toggle text, or no values at all, counts as
+        // on, since Windows defaults to checking.
         bool off = policy == 0
-            || string.Equals(toggle, "Off", StringComparison.OrdinalIgnoreCase);
+            || policy != 1 && string.Equals(toggle, "Off", StringComparison.OrdinalIgnoreCase);
 
         yield return CheckAppsAndFiles(policy, level, toggle, off);
         // The block-level check is skipped when SmartScreen is off, because asking whether it
