@@ -115,9 +115,9 @@ public partial class FixWindow : Window
         SigninBlurb.Text = scope == PolicyScope.User
             ? "Only the child's own Edge is restricted, so no other account on this PC is affected. The list below controls which accounts the child may sign into Edge with."
             : "These policies apply to every user of this PC. Any account not ticked below will be unable to use Edge here at all.";
-        // Other accounts are only offered at machine scope; at account scope they keep Edge
-        // anyway, so the list is hidden.
-        OthersPanel.Visibility = (_candidates.Count == 0 || scope == PolicyScope.User) ? Visibility.Collapsed : Visibility.Visible;
+        // Other accounts are offered at both scopes: at machine scope a tick lets that account keep
+        // Edge, at account scope it lets the child sign into Edge with it.
+        OthersPanel.Visibility = _candidates.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         OthersHeading.Text = _plan.LockedOut.Count == 0
             ? "All other accounts on this PC are allowed."
             : _plan.LockedOut.Count + " other account(s) will LOSE access to Edge on this PC. " + "Tick any that should keep it — including your own.";

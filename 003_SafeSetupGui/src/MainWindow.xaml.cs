@@ -423,6 +423,8 @@ public partial class MainWindow : Window
 
         if (window.RestartElevatedRequested)
         {
+            // No scan follows here either, and a declined prompt leaves this window running.
+            _reopen = null;
             RestartElevated();
             return;
         }
