@@ -167,11 +167,10 @@ internal class Program
         {
             System.Console.Error.WriteLine("No account matching \"" + requestedChild + "\" was found on " + inventory.MachineName + ".");
             System.Console.Error.WriteLine("Known accounts:");
-            foreach (var a in System.Linq.Enumerable.Where(inventory.Accounts, delegate (Account a) { return !a.IsBuiltIn; }))
+            foreach (var a in inventory.Accounts.Where(a => !a.IsBuiltIn))
             {
-                var names = System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Where(new[] { a.FullName, a.MicrosoftAccount }, delegate (string n) { return !string.IsNullOrWhiteSpace(n); }),
-                    System.StringComparer.OrdinalIgnoreCase);
+                var names = new[] { a.FullName, a.MicrosoftAccount }.Where(n => !string.IsNullOrWhiteSpace(n))
+                    .Distinct(System.StringComparer.OrdinalIgnoreCase);
                 string extra = string.Join(", ", names);
                 System.Console.Error.WriteLine("  " + a.Name + (extra.Length > 0 ? "  (" + extra + ")" : ""));
             }
@@ -325,12 +324,11 @@ internal class Program
             var outcome = Remediation.Apply(plan, inventory);
             System.Console.WriteLine();
             System.Console.WriteLine("  " + outcome.Message);
-            string baseKey = outcome.BackupPath;
             // BackupPath is null when no undo file was written, and then no undo command is
             // offered.
-            if (baseKey != null)
+            if (outcome.BackupPath != null)
             {
-                System.Console.WriteLine("  To reverse: reg import \"" + baseKey + "\"");
+                System.Console.WriteLine("  To reverse: reg import \"" + outcome.BackupPath + "\"");
             }
             if (!outcome.Succeeded)
             {
@@ -363,13 +361,13 @@ internal class Program
             if (update != null && update.Wait(System.TimeSpan.FromSeconds(2)) && update.Result != null && update.Result.IsNewer)
             {
                 System.Console.WriteLine();
-                System.Console.WriteLine("  SafeSetup " + update.Result.LatestText + " is available (this is " + update.Result.CurrentText + "): " + "https://downloads.example/download.html");
+                System.Console.WriteLine("  SafeSetup " + update.Result.LatestText + " is available (this is " + update.Result.CurrentText + "): https://downloads.example/download.html");
             }
         }
 
         // The exit code depends only on failed findings: 1 if any finding failed, otherwise 0,
         // whatever the warnings or unknowns.
-        return System.Linq.Enumerable.Any(findings, delegate (Finding f) { return f.Status == Status.Fail; }) ? 1 : 0;
+        return findings.Any(f => f.Status == Status.Fail) ? 1 : 0;
 
         void PrintUsage()
         {
