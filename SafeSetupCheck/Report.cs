@@ -176,8 +176,8 @@ public static class Report
     }
 
     /// <summary>
-    /// Prints what <c>--fix-ssh</c> would do. The consequences come before the question, because
-    /// the user is about to turn on remote access.
+    /// Prints what <c>--enable-ssh</c> or <c>--disable-ssh</c> would do. The consequences come
+    /// before the question, because the user is about to turn on remote access.
     /// </summary>
     public static void WriteSshPlan(SshPlan plan)
     {
