@@ -364,9 +364,9 @@ public static class BrowserChecks
         // Each part of the notes starts with a space so the parts can be added straight after a
         // sentence ending in a full stop.
         string notes = (shut.Count > 0 ? $" Installed but blocked in Family Safety since its last sync, so "
-                       + $"{child.Name} cannot open it: {N(shut)}." : "")
+                       + $"{child.Name} cannot open it: {DescribeHits(shut)}." : "")
                      + (unknown.Count > 0
-                        ? $" Named like a browser, but not one this tool knows: {N(unknown)}." : "")
+                        ? $" Named like a browser, but not one this tool knows: {DescribeHits(unknown)}." : "")
                      + (userPackages is null
                         ? $" {child.Name}'s own Store apps could not be listed; only apps "
                           + "installed for all users were checked." : "");
@@ -382,7 +382,7 @@ public static class BrowserChecks
         if (openable.Count > 0)
             return new Finding("BRW007", "Browsers",
                 "Ensure no browser from the Microsoft Store is installed in the child's account",
-                Status.Fail, $"Installed from the Microsoft Store: {N(openable)}." + notes)
+                Status.Fail, $"Installed from the Microsoft Store: {DescribeHits(openable)}." + notes)
             { Remedy = how,
               // Every one of them, blocked or not: lifting a block later would
               // switch an app that was left installed back on.
@@ -412,7 +412,7 @@ public static class BrowserChecks
     /// format d MMM yyyy HH:mm, or "no browsing data found" when no time is known. Items are joined
     /// with "; ".
     /// </summary>
-    internal static string N(IEnumerable<(string Name, bool Known, StorePackage Package, string Where, DateTime? Last, bool Blocked)> items)
+    internal static string DescribeHits(IEnumerable<(string Name, bool Known, StorePackage Package, string Where, DateTime? Last, bool Blocked)> items)
         => string.Join("; ", items.Select(h => $"{h.Name} ({h.Package.Name}, {h.Where}, "
             + (h.Last is { } t ? $"last used {t:d MMM yyyy HH:mm})" : "no browsing data found)")));
 

@@ -94,8 +94,8 @@ public static class EdgePolicyChecks
                   Guide = "#registry" };
         }
 
-        var eff2 = Resolve(inv, "RestrictSigninToPattern");
-        var pattern = eff2.Value as string;
+        var patternPolicy = Resolve(inv, "RestrictSigninToPattern");
+        var pattern = patternPolicy.Value as string;
 
         // A blank pattern with an unreadable child hive gives Unknown, not Fail, because the
         // pattern may be set in that hive.
@@ -282,15 +282,15 @@ public static class EdgePolicyChecks
     {
         // This check reads only HKLM. A pattern set only in the child's hive never reaches the
         // lockout test, because a per-user value affects only that user.
-        var dword = Reg.Dword(RegistryHive.LocalMachine, PolicyPath, "BrowserSignin");
+        var browserSignin = Reg.Dword(RegistryHive.LocalMachine, PolicyPath, "BrowserSignin");
         var restricts = Reg.Str(RegistryHive.LocalMachine, PolicyPath, "RestrictSigninToPattern");
 
         // Without forced sign-in and a machine-wide pattern, Edge turns nobody away.
-        if (dword is not 2 || restricts is null)
+        if (browserSignin is not 2 || restricts is null)
         {
             yield return new Finding("EDG011", "Edge policy", "Ensure no other account is locked out of Edge",
                 Status.Pass,
-                restricts is null && dword is not 2
+                restricts is null && browserSignin is not 2
                     ? "The lockdown is scoped to the child's own account, so no other user of this PC is affected."
                     : "No machine-wide sign-in restriction is in force, so no other user of this PC is affected.")
             { Guide = "#registry" };

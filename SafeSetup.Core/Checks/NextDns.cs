@@ -80,7 +80,7 @@ internal static partial class NextDns
     {
         string? version = null;
         string? installLocation = null;
-        var uninstalled = false;
+        var hasUninstallEntry = false;
         // Every matching uninstall entry counts. The first version and location found are kept, so
         // a stale second entry cannot overwrite them.
         foreach (var root in UninstallRoots)
@@ -94,8 +94,7 @@ internal static partial class NextDns
                     continue;
                 }
 
-                // The variable means "an uninstall entry exists", not that anything was removed.
-                uninstalled = true;
+                hasUninstallEntry = true;
                 version ??= Reg.Str(RegistryHive.LocalMachine, key, "DisplayVersion");
                 installLocation ??= Reg.Str(RegistryHive.LocalMachine, key, "InstallLocation");
             }
@@ -114,7 +113,7 @@ internal static partial class NextDns
         var service = ServiceApi.Query(AppService);
         // Any one trace is enough to call the app installed: an uninstall entry, a folder on disk,
         // or a registered service.
-        var installed = uninstalled || installLocation is not null || service != ServiceApi.State.NotInstalled;
+        var installed = hasUninstallEntry || installLocation is not null || service != ServiceApi.State.NotInstalled;
 
         var trayKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
         var tray32Key = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
@@ -602,7 +601,7 @@ internal static partial class NextDns
     {
         var (inMachineStore, expiry) = InStore(StoreLocation.LocalMachine);
 
-        var (inChildStore, _) = InStore(StoreLocation.CurrentUser);
+        var (inCurrentUserStore, _) = InStore(StoreLocation.CurrentUser);
 
         bool? childHasCa = null;
         // The child's store is checked only when its hive can be read. Otherwise it stays null,
@@ -615,7 +614,7 @@ internal static partial class NextDns
             childHasCa = subkeys.Contains(RootCaThumbprint, StringComparer.OrdinalIgnoreCase);
         }
 
-        return new NextDns.RootCa(inMachineStore, childHasCa, inChildStore, expiry);
+        return new NextDns.RootCa(inMachineStore, childHasCa, inCurrentUserStore, expiry);
     }
 
     private static (bool, DateTime?) InStore(StoreLocation location)
