@@ -51,7 +51,7 @@ internal static class Wsc
 
             // The native value is checked against the defined members before the cast, so an
             // out-of-range health value returns null instead of an undefined enum value.
-            return Enum.IsDefined((Health)(int)health) ? (Health)(int)health : null;
+            return Enum.IsDefined((Health)health) ? (Health)health : null;
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
         {

@@ -208,7 +208,6 @@ public static class NextDnsWatchdog
     /// </summary>
     internal static bool GrantsUsersRead(string? sddl)
     {
-        bool result;
         try
         {
             // A null or malformed SDDL string throws ArgumentException, and that is reported as
@@ -245,9 +244,8 @@ public static class NextDnsWatchdog
         }
         catch (ArgumentException)
         {
-            result = false;
+            return false;
         }
-        return result;
     }
 
     private static bool IsNotFound(Exception e)
@@ -258,9 +256,7 @@ public static class NextDnsWatchdog
             // COM reports Win32 errors as HRESULTs; 0x80070002 and 0x80070003 carry
             // ERROR_FILE_NOT_FOUND and ERROR_PATH_NOT_FOUND.
             uint hr = unchecked((uint)e.HResult);
-            // ERROR_FILE_NOT_FOUND / ERROR_PATH_NOT_FOUND come through for a missing task.
-            bool not = hr == 0x80070002 || hr == 0x80070003;
-            notFound = not;
+            notFound = hr == 0x80070002 || hr == 0x80070003;
         }
         return notFound;
     }
