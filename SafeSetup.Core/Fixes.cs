@@ -156,7 +156,7 @@ public static class Fixes
         "DNS001" => Open("https://my.nextdns.io", "Open my.nextdns.io", remedy),
         "DNS002" => Open("services.msc", "Open Services", remedy),
         "DNS003" => Open("https://nextdns.io/download/windows/stable.msi", "Download the NextDNS installer (MSI)", remedy),
-        "DNS005" => Open("https://nextdns.io/ca", "Download NextDNS.cer", remedy),
+        "DNS005" => Open(NextDns.RootCaUrl, "Download NextDNS.cer", remedy),
         "DNS006" => new FixGuide(FixKind.Watchdog, remedy),
 
         _ => remedy.Length > 0 ? new FixGuide(FixKind.Manual, remedy) : null,

@@ -488,7 +488,7 @@ public static class DnsFilterChecks
                 "and unlogged until someone notices." + observed)
             {
                 Remedy = "Set up the watchdog: Set up… in the app, or safesetup-check --watchdog. It registers a " +
-                         "scheduled task that runs as SYSTEM every 5 " +
+                         $"scheduled task that runs as SYSTEM every {Watchdog.NextDnsWatchdog.IntervalMinutes} " +
                          "minutes and restarts the NextDNSService service when nextdns.log's " +
                          "last engine line is \"DNS engine stopped automatically\". Every step is shown first and " +
                          "an undo script is written.",
@@ -518,10 +518,10 @@ public static class DnsFilterChecks
                 watchdog.Current            ? null : "runs an older version of the script",
                 watchdog.Enabled            ? null : "is disabled",
                 watchdog.RunsAsSystem       ? null : "does not run as SYSTEM",
-                watchdog.Interval == "PT5M"
+                watchdog.Interval == Watchdog.NextDnsWatchdog.IntervalIso
                                             ? null
                                             : $"repeats every {watchdog.Interval ?? "(never)"} " +
-                                              $"instead of PT5M",
+                                              $"instead of {Watchdog.NextDnsWatchdog.IntervalIso}",
                 watchdog.ReadableByUsers == false
                                             ? "cannot be read by standard users, so a scan that is not " +
                                               "elevated reports it as unknown"
@@ -530,13 +530,12 @@ public static class DnsFilterChecks
 
             return new Finding("DNS006", Category,
                 "Ensure the NextDNS watchdog restarts the engine when it stops itself", Status.Warn,
-                $"The watchdog task \\SafeSetup\\NextDNS watchdog exists but " +
+                $"The watchdog task {Watchdog.NextDnsWatchdog.TaskPath} exists but " +
                 $"{string.Join(", ", wrong)}.{last}{action}{observed}")
             {
                 Remedy = "Re-run the setup, which re-creates the task: Set up the watchdog: Set up… in the app, " +
                          "or safesetup-check --watchdog. It registers a scheduled task that runs as SYSTEM every " +
-                         "5 " +
-                         "minutes and restarts the NextDNSService service when nextdns.log's " +
+                         $"{Watchdog.NextDnsWatchdog.IntervalMinutes} minutes and restarts the NextDNSService service when nextdns.log's " +
                          "last engine line is \"DNS engine stopped automatically\". Every step is shown first and " +
                          "an undo script is written.",
                 Guide = GuideAnchor
@@ -545,7 +544,7 @@ public static class DnsFilterChecks
 
         return new Finding("DNS006", Category,
             "Ensure the NextDNS watchdog restarts the engine when it stops itself", Status.Pass,
-            $"\\SafeSetup\\NextDNS watchdog runs as SYSTEM every 5 minutes and restarts the " +
+            $"{Watchdog.NextDnsWatchdog.TaskPath} runs as SYSTEM every {Watchdog.NextDnsWatchdog.IntervalMinutes} minutes and restarts the " +
             $"service when its engine stops itself.{last}{action}")
         {
             Guide = GuideAnchor

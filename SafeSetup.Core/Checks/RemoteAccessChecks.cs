@@ -264,7 +264,7 @@ public static class RemoteAccessChecks {
             ) {
                 // A re-run fixes only the two rule names SafeSetup manages. If any other rule is
                 // open, hand removal is added to the advice.
-                Remedy = wide.All(r => r.Name is "OpenSSH-Server-In-TCP" or "SafeSetup-SSH-LocalSubnet")
+                Remedy = wide.All(r => r.Name is Firewall.OpenSshDefaultRuleName or Firewall.SafeSetupRuleName)
                     ? Reapply
                     : "Re-run the SafeSetup remote management setup (Remote management… in the " +
                       "app, or safesetup-check --enable-ssh), which rewrites these settings. " +
@@ -371,7 +371,7 @@ public static class RemoteAccessChecks {
         // rule from the second part, since the first part already judges it.
         var exposed = state.SafeSetupRule is { Enabled: true } rule && rule.AppliesToPublic
                       || state.ActiveAllowRules.Any(r => r.AppliesToPublic
-                                                         && !r.Name.Equals("SafeSetup-SSH-LocalSubnet",
+                                                         && !r.Name.Equals(Firewall.SafeSetupRuleName,
                                                              StringComparison.OrdinalIgnoreCase));
 
         // The result is Warn either way. Only the explanation changes with whether SSH is open on

@@ -141,8 +141,8 @@ public static class RemoteAccess
         // Say out loud that our rule replaces the OpenSSH default (any address, all networks).
         foreach (var rule in state.ActiveAllowRules
             .Where(r => r.AnyRemoteAddress
-                && !r.Name.Equals("OpenSSH-Server-In-TCP", StringComparison.OrdinalIgnoreCase)
-                && !r.Name.Equals("SafeSetup-SSH-LocalSubnet", StringComparison.OrdinalIgnoreCase)))
+                && !r.Name.Equals(SshdConfig.DefaultRuleName, StringComparison.OrdinalIgnoreCase)
+                && !r.Name.Equals(SshdConfig.SafeSetupRuleName, StringComparison.OrdinalIgnoreCase)))
             warnings.Add($"Firewall rule \"{rule.DisplayName}\" also allows port {state.Port} from any address" +
                          $"{(rule.FromGroupPolicy ? " (set by Group Policy)" : "")}. SafeSetup only changes rules it " +
                          "created or that OpenSSH installed; remove or narrow this one yourself.");

@@ -340,7 +340,7 @@ public static class NextDnsWatchdog
                     state.Enabled ? null : "is disabled",
                     state.RunsAsSystem ? null : "does not run as SYSTEM",
                     state.Interval == IntervalIso ? null :
-                        "repeats every " + (state.Interval ?? "(never)") + " rather than PT5M"
+                        "repeats every " + (state.Interval ?? "(never)") + " rather than " + IntervalIso
                 }.Where((s) => s != null)) + "."
             : "";
         // Only a log that definitely shows the engine stopping itself counts; a missing log or an
@@ -627,7 +627,7 @@ public static class NextDnsWatchdog
             ? "removing" : "installing") + " the NextDNS watchdog task " + TaskPath + ".");
         sb.AppendLine("$ErrorActionPreference = 'Stop'");
         // SilentlyContinue lets the undo run even when no task is present at that point.
-        sb.AppendLine("Unregister-ScheduledTask -TaskPath '\\SafeSetup\\' -TaskName '"
+        sb.AppendLine("Unregister-ScheduledTask -TaskPath '" + TaskFolder + "\\' -TaskName '"
                       + TaskName + "' -Confirm:$false -ErrorAction SilentlyContinue");
         if (previousXml != null)
         {
