@@ -98,11 +98,12 @@ public sealed class FixPlan
     /// <summary>The policies the fix addresses, in order.</summary>
     public required IReadOnlyList<PlannedChange> Changes { get; init; }
 
-    /// <summary>Domains left reachable.</summary>
+    /// <summary>Accounts allowed to sign into Edge.</summary>
     public required IReadOnlyList<string> Allowed { get; init; }
 
     /// <summary>
-    /// Domains that end up unreachable once the fix is applied, the counterpart of Allowed.
+    /// Accounts known on this PC that can no longer sign into Edge once the fix is applied, the
+    /// counterpart of Allowed.
     /// </summary>
     public required IReadOnlyList<string> LockedOut { get; init; }
 

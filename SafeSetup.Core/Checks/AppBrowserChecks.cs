@@ -3,7 +3,7 @@ using Microsoft.Win32;
 namespace SafeSetup.Core.Checks;
 
 /// <summary>
-/// Step 15 - App &amp; browser control. SmartScreen vets what the child downloads and opens, in
+/// App &amp; browser control. SmartScreen vets what the child downloads and opens, in
 /// Edge and in Store apps; Defender's potentially-unwanted-app block stops bundled junkware.
 /// </summary>
 public static class AppBrowserChecks

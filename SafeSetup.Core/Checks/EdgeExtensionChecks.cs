@@ -4,8 +4,8 @@ using Microsoft.Win32;
 namespace SafeSetup.Core.Checks;
 
 /// <summary>
-/// Which extensions Edge lets the child install, and the proxy or VPN extension that bypasses
-/// the VLAN. Read-only.
+/// Which extensions Edge lets the child install, and the proxy or VPN extension that routes
+/// around the filter. Read-only.
 ///
 /// The entries of <c>ExtensionInstallBlocklist</c> are strings. The recommended value is a
 /// String named <c>1</c> containing <c>*</c>, and this reads it back as one.

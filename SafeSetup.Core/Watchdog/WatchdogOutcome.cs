@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace SafeSetup.Core.Watchdog;
 
-/// <summary>Outcome of a TenMinuteWatchdog wait.</summary>
+/// <summary>What NextDnsWatchdog.Apply did, with the undo script it wrote and its log.</summary>
 public sealed record WatchdogOutcome(
     bool Succeeded,
     string Message,
