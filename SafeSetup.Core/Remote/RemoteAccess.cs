@@ -506,7 +506,7 @@ public static class RemoteAccess
     private static string CapabilityState()
     {
         var (ok, output) = Shell.RunPowerShell(
-            "(Get-WindowsCapability -Online -Name 'OpenSSH.Server~~~~0.0.1.0').State", TimeSpan.FromMinutes(2));
+            "(Get-WindowsCapability -Online -Name 'OpenSSH.Server~~~~0.0.1.0').State", CommandTimeout);
         // Only the last non-empty output line is taken as the state, and any failure or empty
         // output becomes "Unknown", which then simply shows up in the progress text.
         string last = output.Trim().Split('\n').LastOrDefault()?.Trim() ?? "";
