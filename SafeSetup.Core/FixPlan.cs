@@ -63,13 +63,13 @@ public sealed record PlannedChange(
         {
             // Paths outside the Edge policy root fall back to the bare value name, since there is
             // no section to strip.
-            if (!KeyPath.StartsWith(@"SOFTWARE\Policies\Microsoft\Edge\", StringComparison.OrdinalIgnoreCase))
+            if (!KeyPath.StartsWith(Remediation.PolicyPath + @"\", StringComparison.OrdinalIgnoreCase))
                 return Name;
             // The +1 skips the backslash after "Edge", so
             // "SOFTWARE\Policies\Microsoft\Edge\Recommended" with Name "HomepageLocation" gives
             // "Recommended\HomepageLocation"; the prefix check above guarantees that backslash
             // exists.
-            string section = KeyPath[(@"SOFTWARE\Policies\Microsoft\Edge".Length + 1)..];
+            string section = KeyPath[(Remediation.PolicyPath.Length + 1)..];
             return $@"{section}\{Name}";
         }
     }

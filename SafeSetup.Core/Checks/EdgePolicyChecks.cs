@@ -45,7 +45,7 @@ public static class EdgePolicyChecks
         var readableChild = inv.Child is not null && UserHive.AccessTo(inv.Child) == UserHive.Access.Readable;
         // The null-forgiving Child! is reached only when readableChild is true, and that already
         // requires a non-null Child.
-        var keyChild = readableChild && Reg.KeyExists(RegistryHive.Users, $@"{inv.Child!.HiveRoot}\SOFTWARE\Policies\Microsoft\Edge");
+        var keyChild = readableChild && Reg.KeyExists(RegistryHive.Users, $@"{inv.Child!.HiveRoot}\{PolicyPath}");
         var where = keyMachine && keyChild ? "HKLM and " + inv.Child!.Name + "'s hive"
                   : keyMachine ? "HKLM"
                   : keyChild ? inv.Child!.Name + "'s hive"
@@ -191,7 +191,7 @@ public static class EdgePolicyChecks
             return new Effective(m, "machine-wide");
 
         if (inv.Child is { } child && UserHive.AccessTo(child) == UserHive.Access.Readable &&
-            Reg.Value(RegistryHive.Users, $@"{child.HiveRoot}\SOFTWARE\Policies\Microsoft\Edge", name) is { } u)
+            Reg.Value(RegistryHive.Users, $@"{child.HiveRoot}\{PolicyPath}", name) is { } u)
             return new Effective(u, $"per-user for {child.Name}");
 
         return new Effective(null, "not set");

@@ -111,8 +111,7 @@ public static class SystemChecks {
         var svc = Reg.Dword(RegistryHive.LocalMachine, WpcService, "Start");
         if (svc.HasValue) signals.Add($"Parental Controls service (WpcMonSvc) present, start type {svc}");
 
-        var enrolled = Reg.SubKeys(RegistryHive.LocalMachine,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Parental Controls\Users");
+        var enrolled = Reg.SubKeys(RegistryHive.LocalMachine, Inventory.ParentalControls);
         if (enrolled.Length > 0)
             signals.Add($"{enrolled.Length} account(s) listed under the Parental Controls key");
 
