@@ -33,7 +33,7 @@ public partial class FixWindow : Window
         // never null before Refresh runs.
         _plan = Remediation.Plan(inventory, null, PolicyScope.User, null, false);
 
-        KeyLine.Text = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Edge";
+        KeyLine.Text = Remediation.MachineKeyFull;
         TargetLine.Text = inventory.Child is not null
             ? $"Locking down Microsoft Edge for {inventory.Child.Name}" +
               (inventory.Child.MicrosoftAccount is { } ma ? $" ({ma})" : "") + "."
@@ -104,11 +104,11 @@ public partial class FixWindow : Window
         ChangeList.ItemsSource = _plan.Changes.Select(c => new ChangeRow(c)).ToList();
         PatternText.Text = _plan.Pattern;
         KeyLine.Text = (scope == PolicyScope.Machine
-                ? "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Edge"
-                : _inventory.Child?.Name + "'s own SOFTWARE\\Policies\\Microsoft\\Edge" +
-                  (_plan.RemovesMachinePolicies ? "  (plus removals from HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Edge)" : ""))
+                ? Remediation.MachineKeyFull
+                : _inventory.Child?.Name + "'s own " + Remediation.PolicyPath +
+                  (_plan.RemovesMachinePolicies ? "  (plus removals from " + Remediation.MachineKeyFull + ")" : ""))
             + (_plan.WritesMachineWide && IncludeSmartScreen.IsChecked == true
-                ? Environment.NewLine + "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Windows\\System  (every account on this PC)"
+                ? Environment.NewLine + Remediation.WindowsSystemKeyFull + "  (every account on this PC)"
                 : "");
         NotesList.ItemsSource = _plan.Notes;
         NotesPanel.Visibility = _plan.Notes.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
