@@ -438,7 +438,6 @@ public partial class MainWindow : Window
 
         // No scan follows, so do not leave a reopen note behind to pick up later by accident.
         _reopen = null;
-        // The note is dropped above because no scan will pick it up.
         if (window.Changed)
             StatusBar.Text = "Remote management changed. Click Scan now to see the result.";
     }
@@ -589,7 +588,7 @@ public partial class MainWindow : Window
     private void PreviewAutomaticFix(FindingRow row)
     {
         Inventory inv = _audit.Inventory;
-        // The preview uses the same arguments as the apply at line 901, so the shown plan and the
+        // The preview uses the same arguments as the apply in OnRowApply, so the shown plan and the
         // written plan are built the same way.
         FixPlan plan = Remediation.Plan(inv, null, PolicyScope.Machine, row.Fix.Policies, false);
         // Apply shows only with real work and rights. Without rights, ApplyNeedsAdmin drives the

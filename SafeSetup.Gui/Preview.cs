@@ -156,8 +156,8 @@ public sealed class FindingRow(Finding finding, FixGuide? fix, SettingScope? sco
 }
 
 /// <summary>
-/// One host under consideration for the sshd firewall rule, with the checkbox that decides whether
-/// the rule scopes to it.
+/// One other account known on this PC, with the checkbox that decides whether it may still sign
+/// into Edge.
 /// </summary>
 public sealed class AllowCandidate(string address, bool include) : INotifyPropertyChanged
 {
@@ -171,7 +171,7 @@ public sealed class AllowCandidate(string address, bool include) : INotifyProper
         set
         {
             // Returning early keeps IncludeChanged from firing when a checkbox is set to its
-            // current value, so listeners rebuild the rule only on real changes.
+            // current value, so listeners rebuild the plan only on real changes.
             if (_include == value) return;
             _include = value;
             // PropertyChanged fires before IncludeChanged, so handlers of IncludeChanged see the
@@ -204,7 +204,7 @@ public sealed class ChangeRow(PlannedChange change)
         _ => "OK",
     };
     /// <summary>
-    /// Any target other than CurrentUser is presented as machine-wide.
+    /// Any target other than ChildUser is presented as machine-wide.
     /// </summary>
     public string TargetText => change.Target == PolicyTarget.ChildUser ? "this child's account only" : "all users on this PC";
     public Brush StateForeground => Palette.Foreground(Tone);
@@ -221,7 +221,7 @@ public sealed class ChangeRow(PlannedChange change)
     };
 }
 
-/// <summary>One command printed by the remote-access wizard, with whether it still has to be run.</summary>
+/// <summary>One step of the remote-access plan, with whether it still has to be done.</summary>
 public sealed class StepRow(SshStep step)
 {
     public string Title => step.Title;
